@@ -1,0 +1,8 @@
+namespace LGUEmotes;
+
+/// <summary>
+/// Body replacement for the Whistleblower suit; its model comes from <see cref="Suits"/>.
+/// </summary>
+public sealed class WhistleblowerBodyReplacement : SuitBodyReplacement
+{
+}

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using StandIns;
@@ -75,4 +77,28 @@ internal static class World
     }
 
     internal static void Run(float seconds) => Frames.Run(seconds);
+}
+
+/// <summary>
+/// What the host sent a client over the wire, to hand to that client's handlers later.
+/// </summary>
+internal static class Wire
+{
+    internal static List<SentMessage> Sent(string prefix, ulong client = 1) =>
+        NetworkManager.Singleton.CustomMessagingManager.Outbox
+            .Where(m => m.Name.StartsWith(prefix, StringComparison.Ordinal) && m.TargetClientId == client)
+            .ToList();
+
+    internal static void DeliverAll(IEnumerable<SentMessage> messages, ulong sender = NetworkManager.ServerClientId)
+    {
+        foreach (var message in messages)
+            NetworkManager.Singleton.CustomMessagingManager.Deliver(message.Name, sender, message.Bytes);
+    }
+
+    internal static byte[] Bytes<T>(T value) where T : unmanaged
+    {
+        using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp);
+        writer.WriteValueSafe(in value);
+        return writer.ToArray();
+    }
 }

@@ -231,49 +231,22 @@ namespace ZENRIRIXCore.Modules.Drabeno
 namespace ZENRIRIXCore.Modules.Hud
 {
     /// <summary>
-    /// While any holder claims the takeover, the HUD's own elements are hidden (alpha 0); the
-    /// alphas are restored when the last holder ends. Fades are not animated.
+    /// Who holds the HUD takeover voice. The HUD modules that would yield to it are not rebuilt,
+    /// so it only keeps the holders for others to read.
     /// </summary>
     public static class AlertTakeoverHudSignal
     {
         private static readonly List<string> _holders = new List<string>();
-        private static readonly List<(CanvasGroup group, float alpha)> _hidden = new List<(CanvasGroup, float)>();
 
         public static bool IsActive => _holders.Count > 0;
         public static IReadOnlyList<string> Holders => _holders;
 
         public static void Begin(string holder, float fadeOutSeconds)
         {
-            if (string.IsNullOrEmpty(holder) || _holders.Contains(holder))
-                return;
-            _holders.Add(holder);
-            if (_holders.Count > 1)
-                return;
-
-            _hidden.Clear();
-            var hud = HUDManager.Instance;
-            if (hud == null || hud.HUDElements == null)
-                return;
-            foreach (var element in hud.HUDElements)
-            {
-                if (element == null || element.canvasGroup == null)
-                    continue;
-                _hidden.Add((element.canvasGroup, element.canvasGroup.alpha));
-                element.canvasGroup.alpha = 0f;
-            }
+            if (!string.IsNullOrEmpty(holder) && !_holders.Contains(holder))
+                _holders.Add(holder);
         }
 
-        public static void End(string holder, float fadeInSeconds)
-        {
-            if (holder == null || !_holders.Remove(holder) || _holders.Count > 0)
-                return;
-
-            foreach (var (group, alpha) in _hidden)
-            {
-                if (group != null)
-                    group.alpha = alpha;
-            }
-            _hidden.Clear();
-        }
+        public static void End(string holder, float fadeInSeconds) => _holders.Remove(holder);
     }
 }

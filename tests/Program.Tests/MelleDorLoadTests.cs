@@ -7,6 +7,9 @@ using HarmonyLib;
 using LethalLib.Modules;
 using MelleDor;
 using MelleDor.Items;
+using StandIns;
+using UnityEngine;
+using ZENRIRIXCore.Modules.Drabeno;
 using Xunit;
 
 namespace Program.Tests;
@@ -43,5 +46,34 @@ public sealed class MelleDorLoadTests : IDisposable
             UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[DrabenoContentPlugin.PluginGuid].Instance);
             World.LoadPlugins();
         }
+    }
+}
+
+public sealed class SessionTests : IDisposable
+{
+    public void Dispose() => World.LoadPlugins();
+
+    [Fact]
+    public void J6_Round_start_hooks_up_disconnect_clears_and_destroy_unpatches()
+    {
+        World.Host();
+        Assert.NotNull(GameObject.Find("ZENRIRIX_DrabenoSpawnOverlayController"));
+        GameScene.Give(0, GameScene.SpawnItem(DondaVestRegistry.ItemProperties, Vector3.zero));
+        GameScene.Use(0);
+        DrabenoSpawnedSignal.Raise(0);
+        Frames.Step();
+        Assert.True(DondaVestShieldManager.HasAnyActiveShields);
+        Assert.NotNull(GameObject.Find("ZENRIRIX_DrabenoSpawnOverlay"));
+
+        World.End();
+        Assert.False(DondaVestShieldManager.HasAnyActiveShields);
+        Assert.Null(GameObject.Find("ZENRIRIX_DrabenoSpawnOverlay"));
+        Assert.Equal(0f, SoundManager.Instance.DiageticMasterVolume);
+
+        UnityEngine.Object.Destroy(Chainloader.PluginInfos[DrabenoContentPlugin.PluginGuid].Instance);
+        Frames.Step();
+        var damage = AccessTools.Method(typeof(PlayerControllerB), nameof(PlayerControllerB.DamagePlayer));
+        Assert.DoesNotContain(Harmony.GetPatchInfo(damage)?.Prefixes ?? Enumerable.Empty<Patch>(),
+            p => p.owner == DrabenoContentPlugin.PluginGuid);
     }
 }

@@ -60,9 +60,6 @@ namespace ZENRIRIXCompany.Experience.UITheme
         public static bool IsImmersiveGlassActive =>
             UiThemeState.CurrentHudTheme == HudTheme.Immersive && HUDManager.Instance != null;
 
-        /// <summary>How many acquisitions currently hold the plane.</summary>
-        public static int HoldCount => _plane != null ? _holds : 0;
-
         /// <summary>Creates (or returns) the 2560x1440 glass plane under the HUD's root canvas and counts the hold; null without a HUD.</summary>
         public static RectTransform AcquireAlertGlassPlane()
         {

@@ -239,7 +239,6 @@ namespace ZENRIRIXCore.Modules.Hud
         private static readonly List<string> _holders = new List<string>();
 
         public static bool IsActive => _holders.Count > 0;
-        public static IReadOnlyList<string> Holders => _holders;
 
         public static void Begin(string holder, float fadeOutSeconds)
         {

@@ -32,7 +32,6 @@ namespace ZENRIRIXInteractions.InteractionAnimationApi
         Ambient = 0,
         Gesture = 1,
         AbilityAction = 2,
-        Scripted = 3
     }
 
     public enum InteractionAnimationConflictPolicy
@@ -89,12 +88,6 @@ namespace ZENRIRIXInteractions.InteractionAnimationApi
             IsInitialized = value;
             if (!value)
                 Playbacks.Clear();
-        }
-
-        /// <summary>The most recent accepted playback for the player (may have ended), or null.</summary>
-        public static InteractionPlayback GetLastPlayback(PlayerControllerB player)
-        {
-            return player != null && Playbacks.TryGetValue(player, out var playback) ? playback : null;
         }
 
         public static bool TryPlayClip(PlayerControllerB player, PlayClipOptions options,

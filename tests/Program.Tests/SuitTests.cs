@@ -38,34 +38,60 @@ public sealed class SuitTests : IDisposable
     private static Transform PlayerBone(PlayerControllerB player, string name) =>
         player.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
+    private static readonly string Cfg = Path.Combine(World.ConfigDir, Plugin.PluginGuid + ".cfg");
+
+    /// <summary>
+    /// Starts the plug-in again, as the next game start would, with this config text.
+    /// </summary>
+    private static void Restart(string config)
+    {
+        File.WriteAllText(Cfg, config);
+        UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Plugin.PluginGuid].Instance);
+        World.LoadPlugins();
+    }
+
     [Fact]
-    public void J7_An_enabled_suit_is_in_the_store_at_its_configured_price_and_a_disabled_one_is_not()
+    public void J7_An_enabled_suit_is_in_the_store_at_its_configured_price_with_its_model()
     {
         World.LoadPlugins();
         Assert.Contains(Unlockables.registeredUnlockables, u => u.unlockable.unlockableName == "Whistleblower"
             && u.price == 60 && u.storeType == StoreType.ShipUpgrade && u.unlockable.suitMaterial.name == "WhistleblowerRack");
         Assert.NotNull(Suits.ModelPrefabFor(typeof(WhistleblowerBodyReplacement)));
 
-        var cfg = Path.Combine(World.ConfigDir, Plugin.PluginGuid + ".cfg");
-        var original = File.ReadAllText(cfg);
+        var original = File.ReadAllText(Cfg);
         try
         {
             Restart(original.Replace("Price = 60", "Price = 75"));
             Assert.Equal(75, Unlockables.registeredUnlockables.Last().price);
-            int count = Unlockables.registeredUnlockables.Count;
-            Restart(original.Replace("Enabled = true", "Enabled = false"));
-            Assert.Equal(count, Unlockables.registeredUnlockables.Count);
         }
         finally
         {
             Restart(original);
         }
+    }
 
-        void Restart(string config)
+    [Fact]
+    public void A_disabled_suit_or_a_missing_bundle_registers_nothing()
+    {
+        World.LoadPlugins();
+        var original = File.ReadAllText(Cfg);
+        var bundle = Path.Combine(AppContext.BaseDirectory, "whistleblower.bundle");
+        int count = Unlockables.registeredUnlockables.Count;
+        try
         {
-            File.WriteAllText(cfg, config);
-            UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Plugin.PluginGuid].Instance);
-            World.LoadPlugins();
+            Restart(original.Replace("Enabled = true", "Enabled = false"));
+            Assert.Equal(count, Unlockables.registeredUnlockables.Count);
+
+            File.Move(bundle, bundle + ".away");
+            Restart(original);
+            Assert.Equal(count, Unlockables.registeredUnlockables.Count);
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("whistleblower.bundle not found"));
+        }
+        finally
+        {
+            if (File.Exists(bundle + ".away"))
+                File.Move(bundle + ".away", bundle);
+            Restart(original);
         }
     }
 

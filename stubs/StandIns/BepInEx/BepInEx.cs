@@ -55,35 +55,20 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
-
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
     /// <summary>
-    /// Base of every plug-in. Logger, Config and Info are made on first use, so they are ready
+    /// Base of every plug-in. Logger and Config are made on first use, so they are ready
     /// inside the plug-in's Awake.
     /// </summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         private ManualLogSource _logger;
         private ConfigFile _config;
-        private PluginInfo _info;
 
         private BepInPlugin Metadata =>
             GetType().GetCustomAttribute<BepInPlugin>()
             ?? throw new InvalidOperationException($"{GetType().FullName} has no BepInPlugin attribute.");
-
-        public PluginInfo Info
-        {
-            get
-            {
-                if (_info != null) return _info;
-                var metadata = Metadata;
-                if (!Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out _info))
-                    _info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
-                return _info;
-            }
-        }
 
         protected ManualLogSource Logger => _logger ??= new ManualLogSource(Metadata.Name);
 

@@ -72,8 +72,6 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        public new T DefaultValue => (T)base.DefaultValue;
-
         public T Value
         {
             get => _value;
@@ -105,10 +103,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin _owner;
         private bool _reloading;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -121,8 +115,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-
-        public IEnumerable<ConfigDefinition> Keys => _entries.Select(e => e.Definition);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {

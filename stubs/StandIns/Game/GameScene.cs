@@ -461,17 +461,6 @@ namespace StandIns
             if (GameNetworkManager.Instance != null) GameNetworkManager.Instance.Disconnect();
         }
 
-        /// <summary>Tests: shuts the session down and destroys everything.</summary>
-        public static void Teardown()
-        {
-            EndSession();
-            if (NetworkManager.Singleton != null) NetworkManager.Singleton.Shutdown();
-            _players.Clear();
-            _assignments.Clear();
-            _hudRoot = null;
-            Frames.Reset();
-        }
-
         private static bool RequireServer(string command)
         {
             var nm = NetworkManager.Singleton;

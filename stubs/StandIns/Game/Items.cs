@@ -20,7 +20,6 @@ public class Battery
 
 public class ItemGroup : ScriptableObject
 {
-    public string itemSpawnTypeName;
 }
 
 /// <summary>The data of one kind of item (shared by every copy of it).</summary>

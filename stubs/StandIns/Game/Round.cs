@@ -26,14 +26,11 @@ public class UnlockableItem
     public int unlockableType;
     public Material suitMaterial;
     public bool alreadyUnlocked;
-    public bool hasBeenUnlockedByPlayer;
 }
 
 /// <summary>A suit on the ship's rack; suit ids are indices into StartOfRound's unlockables.</summary>
 public class UnlockableSuit : NetworkBehaviour
 {
-    public int syncedSuitID;
-
     public static void SwitchSuitForPlayer(PlayerControllerB player, int suitID, bool playAudio = true)
     {
         if (player == null) return;

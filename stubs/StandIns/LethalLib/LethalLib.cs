@@ -11,17 +11,8 @@ namespace LethalLib.Modules
         [Flags]
         public enum LevelTypes
         {
-            None = 1 << 0,
             ExperimentationLevel = 1 << 2,
-            AssuranceLevel = 1 << 3,
-            VowLevel = 1 << 4,
             OffenseLevel = 1 << 5,
-            MarchLevel = 1 << 6,
-            RendLevel = 1 << 7,
-            DineLevel = 1 << 8,
-            TitanLevel = 1 << 9,
-            Vanilla = ExperimentationLevel | AssuranceLevel | VowLevel | OffenseLevel | MarchLevel | RendLevel | DineLevel | TitanLevel,
-            Modded = 1 << 10,
             All = ~0
         }
     }
@@ -120,7 +111,6 @@ namespace LethalLib.Modules
     {
         None,
         ShipUpgrade,
-        Decor
     }
 
     public static class Unlockables

@@ -31,7 +31,7 @@ namespace ModelReplacement
         }
 
         /// <summary>Creates the hidden watcher when there are registrations and it does not exist
-        /// (first registration; again after Frames.Reset destroyed it).</summary>
+        /// (first registration; again after it was destroyed).</summary>
         public static void EnsureWatcher()
         {
             if (SuitReplacements.Count == 0 || watcher != null) return;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace ModelReplacement
 {
-    public enum ViewState { None, ThirdPerson, FirstPerson, Debug }
+    public enum ViewState { None, ThirdPerson, FirstPerson }
 
     public class ViewStateManager
     {

@@ -2,16 +2,12 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace Unity.Collections
 {
     public enum Allocator
     {
-        None = 1,
         Temp = 2,
-        TempJob = 3,
-        Persistent = 4,
     }
 }
 
@@ -21,9 +17,6 @@ namespace Unity.Netcode
 
     public enum NetworkDelivery
     {
-        Unreliable,
-        UnreliableSequenced,
-        Reliable,
         ReliableSequenced,
         ReliableFragmentedSequenced,
     }
@@ -51,10 +44,6 @@ namespace Unity.Netcode
             _maxSize = maxSize < size ? size : maxSize;
         }
 
-        public int Length => _position;
-        public int Capacity => _buffer.Length;
-        public int MaxCapacity => _maxSize;
-
         private Span<byte> Reserve(int bytes)
         {
             if (_buffer == null) throw new ObjectDisposedException(nameof(FastBufferWriter));
@@ -71,21 +60,6 @@ namespace Unity.Netcode
         {
             T copy = value;
             MemoryMarshal.Write(Reserve(UnmanagedBytes.SizeOf<T>()), ref copy);
-        }
-
-        /// <summary>A uint character count, then the characters (two bytes each, or one when oneByteChars).</summary>
-        public void WriteValueSafe(string s, bool oneByteChars = false)
-        {
-            uint count = (uint)s.Length;
-            int charSize = oneByteChars ? 1 : 2;
-            if (_position + sizeof(uint) + s.Length * charSize > _maxSize)
-                throw new OverflowException("Writing past the end of the buffer");
-            WriteValueSafe(in count);
-            foreach (char c in s)
-            {
-                if (oneByteChars) { byte b = (byte)c; WriteValueSafe(in b); }
-                else WriteValueSafe(in c);
-            }
         }
 
         public byte[] ToArray()
@@ -116,9 +90,6 @@ namespace Unity.Netcode
             _length = count;
         }
 
-        public int Length => _length;
-        public int Position => _position;
-
         public bool TryBeginRead(int bytes) => _buffer != null && _position + bytes <= _length;
 
         private ReadOnlySpan<byte> Take(int bytes)
@@ -134,18 +105,6 @@ namespace Unity.Netcode
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
             value = MemoryMarshal.Read<T>(Take(UnmanagedBytes.SizeOf<T>()));
-        }
-
-        public void ReadValueSafe(out string s, bool oneByteChars = false)
-        {
-            ReadValueSafe(out uint count);
-            var sb = new StringBuilder((int)Math.Min(count, (uint)_length));
-            for (uint i = 0; i < count; i++)
-            {
-                if (oneByteChars) { ReadValueSafe(out byte b); sb.Append((char)b); }
-                else { ReadValueSafe(out char c); sb.Append(c); }
-            }
-            s = sb.ToString();
         }
 
         public void Dispose()

@@ -54,8 +54,6 @@ namespace Unity.Netcode
         public bool IsSpawned => _isSpawned;
         internal bool IsSceneObject => _isSceneObject;
 
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
-
         public bool IsOwner
         {
             get
@@ -64,8 +62,6 @@ namespace Unity.Netcode
                 return nm != null && nm.IsListening && OwnerClientId == nm.LocalClientId;
             }
         }
-
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
         private void OnDestroy()
         {
@@ -163,8 +159,6 @@ namespace Unity.Netcode
     {
         private NetworkObject _networkObject;
 
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
-
         public NetworkObject NetworkObject
         {
             get
@@ -178,11 +172,8 @@ namespace Unity.Netcode
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsOwnedByServer => NetworkObject != null && NetworkObject.IsOwnedByServer;
 
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }

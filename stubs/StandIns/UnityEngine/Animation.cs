@@ -97,7 +97,7 @@ namespace UnityEngine
         public float length { get; internal set; }
     }
 
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
 
     public class AudioSource : Behaviour
     {

@@ -84,13 +84,6 @@ namespace UnityEngine
             return null;
         }
 
-        public string[] GetAllAssetNames()
-        {
-            var names = new string[_assets.Count];
-            for (int i = 0; i < names.Length; i++) names[i] = _assets[i].path.ToLowerInvariant();
-            return names;
-        }
-
         public void Unload(bool unloadAllLoadedObjects)
         {
             if (unloadAllLoadedObjects)

@@ -23,8 +23,6 @@ namespace UnityEngine
             set { if (m_GameObject != null) m_GameObject.tag = value; }
         }
 
-        public bool CompareTag(string tag) => m_GameObject != null && m_GameObject.CompareTag(tag);
-
         internal override string GetNameInternal() => m_GameObject != null ? m_GameObject.name : m_Name;
 
         internal override void SetNameInternal(string value)
@@ -37,16 +35,11 @@ namespace UnityEngine
         internal virtual bool EnabledForMessages => true;
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => m_GameObject.GetComponentInParent(type, includeInactive);
 
         internal void DestroyComponentNow()
         {
@@ -74,8 +67,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && !m_Destroyed && m_GameObject.activeInHierarchy;
-
         internal override bool EnabledForMessages => m_Enabled;
     }
 
@@ -97,18 +88,6 @@ namespace UnityEngine
             Frames.RegisterCoroutine(co);
             co.Advance();
             return co;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.m_Owner == this) routine.Stop();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (routine == null || m_Coroutines == null) return;
-            foreach (var co in m_Coroutines.ToArray())
-                if (ReferenceEquals(co.m_Root, routine)) co.Stop();
         }
 
         public void StopAllCoroutines()

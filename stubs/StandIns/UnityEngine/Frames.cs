@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Reflection;
 
 namespace UnityEngine
@@ -13,8 +12,6 @@ namespace UnityEngine
         private static readonly List<Component> s_Components = new List<Component>();
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         private static readonly List<Object> s_PendingDestroy = new List<Object>();
-
-        public static int FrameCount => Time.frameCount;
 
         /// <summary>One frame: Time, Start (components not started yet, in creation order), Update,
         /// coroutines, LateUpdate, then the destroys queued since the last flush.</summary>
@@ -61,25 +58,6 @@ namespace UnityEngine
                 }
             }
             Compact();
-        }
-
-        /// <summary>Destroys every object at once (OnDisable/OnDestroy run), clears the registries, zeroes Time.</summary>
-        public static void Reset()
-        {
-            // OnDestroy handlers may create or queue objects: repeat until nothing is left.
-            for (int pass = 0; pass < 10 && s_Objects.Exists(o => !o.m_Destroyed); pass++)
-            {
-                foreach (var o in s_Objects.ToArray())
-                    if (o is GameObject go && !go.m_Destroyed && go.m_Transform.m_Parent == null) Object.DestroyNow(go);
-                foreach (var o in s_Objects.ToArray())
-                    if (!o.m_Destroyed) Object.DestroyNow(o);
-            }
-            s_Objects.Clear();
-            s_Components.Clear();
-            foreach (var co in s_Coroutines) co.m_Done = true;
-            s_Coroutines.Clear();
-            s_PendingDestroy.Clear();
-            Time.ResetClock();
         }
 
         private static void Compact()
@@ -189,7 +167,6 @@ namespace UnityEngine
     public static class Time
     {
         internal static double s_Time, s_UnscaledTime;
-        private static readonly Stopwatch s_Clock = Stopwatch.StartNew();
 
         public static float time => (float)s_Time;
         public static float deltaTime { get; private set; }
@@ -197,7 +174,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float dt)
         {
@@ -206,14 +182,6 @@ namespace UnityEngine
             s_UnscaledTime += dt;
             s_Time += deltaTime;
             frameCount++;
-        }
-
-        internal static void ResetClock()
-        {
-            s_Time = s_UnscaledTime = 0;
-            deltaTime = unscaledDeltaTime = 0f;
-            timeScale = 1f;
-            frameCount = 0;
         }
     }
 

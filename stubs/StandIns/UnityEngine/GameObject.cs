@@ -13,8 +13,6 @@ namespace UnityEngine
         private int m_Layer;
         private string m_Tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             m_Name = name ?? "";
@@ -54,7 +52,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -67,8 +64,6 @@ namespace UnityEngine
             get => m_Tag;
             set => m_Tag = value ?? "Untagged";
         }
-
-        public bool CompareTag(string tag) => m_Tag == tag;
 
         public bool activeSelf => m_ActiveSelf;
 
@@ -145,12 +140,6 @@ namespace UnityEngine
             foreach (var c in m_Components)
                 if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c;
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
 
         public T[] GetComponents<T>()

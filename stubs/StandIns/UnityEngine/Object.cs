@@ -43,11 +43,6 @@ namespace UnityEngine
             set => m_HideFlags = value;
         }
 
-        public int GetInstanceID() => m_InstanceID;
-
-        /// <summary>Alive = not destroyed (a pending Destroy keeps it alive until the end of the frame).</summary>
-        internal bool IsAlive => !m_Destroyed;
-
         /// <summary>Hook for stand-ins in this assembly: runs on every clone made by Instantiate, after its
         /// fields were copied and remapped and before Awake/OnEnable.</summary>
         internal virtual void AfterClone(Object original) { }
@@ -66,7 +61,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object x, Object y) => CompareBaseObjects(x, y);
         public static bool operator !=(Object x, Object y) => !CompareBaseObjects(x, y);
-        public static implicit operator bool(Object exists) => !CompareBaseObjects(exists, null);
 
         public override bool Equals(object other)
         {
@@ -128,12 +122,6 @@ namespace UnityEngine
 
         // ---- Find -------------------------------------------------------------------------------
 
-        public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object
-        {
-            foreach (var o in Frames.LiveObjects(typeof(T), includeInactive)) return (T)o;
-            return null;
-        }
-
         public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object
         {
             var list = new List<T>();
@@ -146,17 +134,11 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
             => (T)CloneObject(original, null, true, false, default, default);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-            => (T)CloneObject(original, parent, false, false, default, default);
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
             => (T)CloneObject(original, parent, worldPositionStays, false, default, default);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)CloneObject(original, null, true, true, position, rotation);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)CloneObject(original, parent, true, true, position, rotation);
 
         private static Object CloneObject(Object original, Transform parent, bool worldPositionStays,
             bool setPose, Vector3 position, Quaternion rotation)

@@ -4,16 +4,13 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public Vector3 velocity { get; set; }
     }
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
     }
 

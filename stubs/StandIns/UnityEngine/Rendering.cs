@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1, ShadowsOnly = 3 }
 }
 
 namespace UnityEngine
@@ -30,18 +30,6 @@ namespace UnityEngine
             get => sharedMaterial;
             set => sharedMaterial = value;
         }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])_materials.Clone();
-            set => _materials = value != null ? (Material[])value.Clone() : Array.Empty<Material>();
-        }
-
-        public Material[] materials
-        {
-            get => sharedMaterials;
-            set => sharedMaterials = value;
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -66,13 +54,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        // Plain stand-in: no private copy is made on first access.
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public struct BoneWeight
@@ -150,13 +131,6 @@ namespace UnityEngine
             set => _subMeshes = new[] { value != null ? (int[])value.Clone() : Array.Empty<int>() };
         }
 
-        public void SetTriangles(int[] triangles, int submesh)
-        {
-            var copy = (int[][])_subMeshes.Clone();
-            copy[submesh] = triangles != null ? (int[])triangles.Clone() : Array.Empty<int>();
-            _subMeshes = copy;
-        }
-
         public uint GetIndexCount(int submesh) => (uint)_subMeshes[submesh].Length;
 
         public void RecalculateBounds()
@@ -208,21 +182,13 @@ namespace UnityEngine
             this.shader = shader;
             name = shader != null ? shader.name : string.Empty;
         }
-
-        public Material(Material source)
-        {
-            shader = source.shader;
-            mainTexture = source.mainTexture;
-            color = source.color;
-            name = source.name;
-        }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public class Texture : Object
     {
@@ -239,10 +205,6 @@ namespace UnityEngine
         public TextureFormat format { get; }
         public bool isReadable { get; private set; } = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
@@ -257,10 +219,6 @@ namespace UnityEngine
                 throw new ArgumentException("SetPixels32 needs width*height colors.");
             _pixels = (Color32[])colors.Clone();
         }
-
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
@@ -284,9 +242,9 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
+    public enum LightType { Spot = 0, Point = 2 }
 
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadows { None = 0 }
 
     public class Light : Behaviour
     {
@@ -294,7 +252,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
     }
 
@@ -364,7 +321,5 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public int cullingMask { get; set; } = -1;
     }
 }

@@ -38,7 +38,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
+        public enum Type { Simple = 0, Tiled = 2 }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; } = Type.Simple;
@@ -65,7 +65,7 @@ namespace TMPro
         Right = 516,
     }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3 }
+    public enum TextOverflowModes { Overflow = 0 }
 
     public class TextMeshProUGUI : UnityEngine.UI.Graphic
     {

@@ -1,5 +1,6 @@
 // Stand-in for ModelReplacementAPI's AvatarUpdater: poses a replacement model's humanoid bones after the player's rig.
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
 
@@ -119,15 +120,7 @@ namespace ModelReplacement.AvatarBodyUpdater
             }
         }
 
-        private static Transform FindDeep(Transform root, string name)
-        {
-            if (root.name == name) return root;
-            for (int i = 0; i < root.childCount; i++)
-            {
-                Transform found = FindDeep(root.GetChild(i), name);
-                if (found != null) return found;
-            }
-            return null;
-        }
+        private static Transform FindDeep(Transform root, string name) =>
+            root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for TooManyEmotes' per-player emote controller: a custom emote curls the player's rig fingers while it plays.
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
 
@@ -89,15 +90,7 @@ namespace TooManyEmotes
             }
         }
 
-        private static Transform FindDeep(Transform root, string name)
-        {
-            if (root.name == name) return root;
-            for (int i = 0; i < root.childCount; i++)
-            {
-                Transform found = FindDeep(root.GetChild(i), name);
-                if (found != null) return found;
-            }
-            return null;
-        }
+        private static Transform FindDeep(Transform root, string name) =>
+            root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
     }
 }

@@ -637,6 +637,17 @@ namespace StandIns
             _messaging.RegisterNamedMessageHandler(MsgDespawn, OnDespawnRequest);
         }
 
+        /// <summary>The server passes a client's event on to the other clients, payload unchanged.</summary>
+        private static void RelayFromServer(string name, FastBufferReader reader, ulong sender)
+        {
+            if (!NetworkManager.Singleton.IsServer) return;
+            var payload = reader.ToArray();
+            SendToOthers(name, w =>
+            {
+                foreach (var b in payload) w.WriteValueSafe(b);
+            }, sender);
+        }
+
         private static bool TryGetPlayer(int index, out PlayerControllerB player)
         {
             player = index >= 0 && index < _players.Count ? _players[index] : null;
@@ -663,14 +674,7 @@ namespace StandIns
             var item = netObj.GetComponent<GrabbableObject>();
             if (item == null) return;
             player.ApplyGrab(item);
-            if (nm.IsServer)
-            {
-                SendToOthers(MsgGrab, w =>
-                {
-                    w.WriteValueSafe(index);
-                    w.WriteValueSafe(itemId);
-                }, sender);
-            }
+            RelayFromServer(MsgGrab, reader, sender);
         }
 
         private static void OnDiscard(ulong sender, FastBufferReader reader)
@@ -679,14 +683,7 @@ namespace StandIns
             reader.ReadValueSafe(out Vector3 position);
             if (!TryGetPlayer(index, out var player)) return;
             player.ApplyDiscard(position);
-            if (NetworkManager.Singleton.IsServer)
-            {
-                SendToOthers(MsgDiscard, w =>
-                {
-                    w.WriteValueSafe(index);
-                    w.WriteValueSafe(position);
-                }, sender);
-            }
+            RelayFromServer(MsgDiscard, reader, sender);
         }
 
         private static void OnDamage(ulong sender, FastBufferReader reader)
@@ -712,14 +709,7 @@ namespace StandIns
             reader.ReadValueSafe(out int health);
             if (!TryGetPlayer(index, out var player)) return;
             player.health = health;
-            if (NetworkManager.Singleton.IsServer)
-            {
-                SendToOthers(MsgHealth, w =>
-                {
-                    w.WriteValueSafe(index);
-                    w.WriteValueSafe(health);
-                }, sender);
-            }
+            RelayFromServer(MsgHealth, reader, sender);
         }
 
         private static void OnKilled(ulong sender, FastBufferReader reader)
@@ -730,15 +720,7 @@ namespace StandIns
             if (!TryGetPlayer(index, out var player)) return;
             // Not the owner here, so KillPlayer does not send it back.
             player.KillPlayer(velocity, spawnBody);
-            if (NetworkManager.Singleton.IsServer)
-            {
-                SendToOthers(MsgKilled, w =>
-                {
-                    w.WriteValueSafe(index);
-                    w.WriteValueSafe(spawnBody);
-                    w.WriteValueSafe(velocity);
-                }, sender);
-            }
+            RelayFromServer(MsgKilled, reader, sender);
         }
 
         private static void OnShipPhase(ulong sender, string message)
@@ -756,14 +738,7 @@ namespace StandIns
             reader.ReadValueSafe(out int suitId);
             if (!TryGetPlayer(index, out var player)) return;
             UnlockableSuit.SwitchSuitForPlayer(player, suitId);
-            if (NetworkManager.Singleton.IsServer)
-            {
-                SendToOthers(MsgSuit, w =>
-                {
-                    w.WriteValueSafe(index);
-                    w.WriteValueSafe(suitId);
-                }, sender);
-            }
+            RelayFromServer(MsgSuit, reader, sender);
         }
 
         private static void OnDespawnRequest(ulong sender, FastBufferReader reader)

@@ -107,11 +107,7 @@ namespace GameNetcodeStuff
             var item = currentlyHeldObjectServer != null ? currentlyHeldObjectServer : ItemSlots[currentItemSlot];
             ItemSlots[currentItemSlot] = null;
             currentlyHeldObjectServer = null;
-            if (item == null) return;
-            item.playerHeldBy = null;
-            item.isHeld = false;
-            item.parentObject = null;
-            GameScene.DespawnItem(item);
+            Despawn(item);
         }
 
         /// <summary>Clears one slot and has the server despawn its item.</summary>
@@ -120,6 +116,12 @@ namespace GameNetcodeStuff
             var item = ItemSlots[itemSlot];
             ItemSlots[itemSlot] = null;
             if (currentlyHeldObjectServer == item) currentlyHeldObjectServer = null;
+            Despawn(item);
+        }
+
+        /// <summary>Lets go of the item and has the server despawn it.</summary>
+        private static void Despawn(GrabbableObject item)
+        {
             if (item == null) return;
             item.playerHeldBy = null;
             item.isHeld = false;

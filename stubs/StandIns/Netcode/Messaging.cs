@@ -92,6 +92,9 @@ namespace Unity.Netcode
 
         public bool TryBeginRead(int bytes) => _buffer != null && _position + bytes <= _length;
 
+        /// <summary>The whole payload, for relaying it unchanged.</summary>
+        internal byte[] ToArray() => (byte[])_buffer.Clone();
+
         private ReadOnlySpan<byte> Take(int bytes)
         {
             if (_buffer == null) throw new ObjectDisposedException(nameof(FastBufferReader));

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -103,7 +104,18 @@ namespace Unity.Netcode
             _transport = transport;
             BeginSession(server: false, localClientId: 0, inProcess: false);
             IsConnectedClient = false; // until the server's id assignment arrives
-            return true;
+
+            // The handshake ends before the client loads the game scene, so the scene's Awake code
+            // sees a connected client; only the id frame is taken here, the rest waits for Update.
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (!IsConnectedClient && IsListening && DateTime.UtcNow < deadline)
+            {
+                if (_transport.TryDequeue(out var ev)) HandleOnClient(ev);
+                else Thread.Sleep(5);
+            }
+            if (IsConnectedClient) return true;
+            Shutdown();
+            return false;
         }
 
         /// <summary>Tests: a host without sockets; sends to remote clients land in CustomMessagingManager.Outbox.</summary>

@@ -100,6 +100,21 @@ public sealed class DondaVestTests : IDisposable
     }
 
     [Fact]
+    public void A_late_joiner_is_sent_every_live_shield()
+    {
+        World.Host();
+        Equip(0);
+        NetworkManager.Singleton.AddInProcessClient(1);
+        NetworkManager.Singleton.CustomMessagingManager.Deliver("ZENRIRIX.DondaVest.SyncReq", 1, Wire.Bytes((byte)1));
+        var states = Wire.Sent("ZENRIRIX.DondaVest.ShieldState");
+        World.End();
+
+        World.Client(1);
+        Wire.DeliverAll(states);
+        Assert.Equal(100, DondaVestShieldManager.GetShieldHp(0));
+    }
+
+    [Fact]
     public void The_shield_takes_what_it_can_and_passes_the_overflow_on()
     {
         Assert.Equal((70, 0), Split(100, 30));

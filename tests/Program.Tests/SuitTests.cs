@@ -109,7 +109,7 @@ public sealed class SuitTests : IDisposable
         var prefab = Suits.ModelPrefabFor(typeof(WhistleblowerBodyReplacement));
         PlayerBone(player, "spine.004").localRotation *= Quaternion.Euler(0f, 40f, 0f);
         EmoteControllerPlayer.EnsureForPlayer(player).PerformEmote("Wave");
-        Frames.Step();
+        Frames.Run(0.5f);
 
         Assert.Equal(20f, Angle(body.replacementModel, prefab, HumanBodyBones.Neck), 1);
         Assert.Equal(40f, Angle(body.replacementModel, prefab, HumanBodyBones.Head), 1);

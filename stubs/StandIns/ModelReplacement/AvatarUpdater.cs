@@ -8,10 +8,11 @@ namespace ModelReplacement.AvatarBodyUpdater
 {
     /// <summary>
     /// Maps the vanilla player rig ("ScavengerModel/metarig") onto a humanoid model through the model's
-    /// Animator. Posing rule (kept simple): each mapped model bone gets
-    /// <c>modelBindLocal * (Inverse(playerBindLocal) * playerLocal)</c>, i.e. the player bone's local
-    /// rotation change since its bind pose is copied onto the model bone's bind local rotation. Bind
-    /// poses are the local rotations at construction time.
+    /// Animator. Posing rule (kept simple): each mapped model bone's world rotation is set to
+    /// <c>playerWorld * Inverse(playerBindWorld) * modelBindWorld</c>, i.e. the player bone's world
+    /// rotation change since its bind pose is applied to the model bone's bind world rotation, so an
+    /// unmapped bone between two mapped ones (the Neck) does not add to its child. Bind poses are the
+    /// world rotations at construction time.
     /// </summary>
     public class AvatarUpdater
     {
@@ -62,8 +63,8 @@ namespace ModelReplacement.AvatarBodyUpdater
         {
             public Transform PlayerBone;
             public Transform ModelBone;
-            public Quaternion PlayerBindLocal;
-            public Quaternion ModelBindLocal;
+            public Quaternion PlayerBindWorld;
+            public Quaternion ModelBindWorld;
         }
 
         protected PlayerControllerB player;
@@ -88,8 +89,8 @@ namespace ModelReplacement.AvatarBodyUpdater
                 {
                     PlayerBone = playerBone,
                     ModelBone = modelBone,
-                    PlayerBindLocal = playerBone.localRotation,
-                    ModelBindLocal = modelBone.localRotation,
+                    PlayerBindWorld = playerBone.rotation,
+                    ModelBindWorld = modelBone.rotation,
                 });
             }
         }
@@ -106,7 +107,7 @@ namespace ModelReplacement.AvatarBodyUpdater
             return t;
         }
 
-        /// <summary>Puts the model root on the player and copies each mapped bone's rotation change.</summary>
+        /// <summary>Puts the model root on the player and applies each mapped bone's rotation change.</summary>
         public void Update()
         {
             if (player == null || model == null) return;
@@ -115,8 +116,7 @@ namespace ModelReplacement.AvatarBodyUpdater
             {
                 BonePair p = pairs[i];
                 if (p.PlayerBone == null || p.ModelBone == null) continue;
-                Quaternion delta = Quaternion.Inverse(p.PlayerBindLocal) * p.PlayerBone.localRotation;
-                p.ModelBone.localRotation = p.ModelBindLocal * delta;
+                p.ModelBone.rotation = p.PlayerBone.rotation * Quaternion.Inverse(p.PlayerBindWorld) * p.ModelBindWorld;
             }
         }
 

@@ -329,6 +329,20 @@ namespace StandIns
                 if (other != nm.LocalClientId && other != clientId)
                     SendAssignment(_assignments[clientId], clientId, other);
             }
+
+            // The newcomer also learns the ship's phase and the suit each player wears.
+            var round = StartOfRound.Instance;
+            if (round != null && round.shipHasLanded) Send(MsgLand, clientId, w => w.WriteValueSafe((byte)1));
+            if (round != null && round.shipIsLeaving) Send(MsgShipLeave, clientId, w => w.WriteValueSafe((byte)1));
+            for (int i = 0; i < _players.Count; i++)
+            {
+                if (_players[i] == null) continue;
+                Send(MsgSuit, clientId, w =>
+                {
+                    w.WriteValueSafe(i);
+                    w.WriteValueSafe(_players[i].currentSuitID);
+                });
+            }
         }
 
         private static void AssignPlayer(int index, ulong clientId)

@@ -7,6 +7,7 @@ using ModelReplacement.Monobehaviors;
 using ModelReplacement.AvatarBodyUpdater;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -298,9 +299,10 @@ internal static class SuitCosmeticPatches
         if (spawnedIdsObj is not System.Collections.IList spawnedIds)
             return;
 
-        // Fast-path: local selection unchanged since the last pass and the spawned
-        // list is at least as long as the selection → skip the spawn search.
-        if (state.LastLocalSelectionCount == locallySelectedIds.Count && spawnedIds.Count >= locallySelectedIds.Count)
+        // Fast-path: local selection count unchanged since the last pass and every selected id
+        // already spawned → skip the spawn search.
+        if (state.LastLocalSelectionCount == locallySelectedIds.Count && spawnedIds.Count >= locallySelectedIds.Count
+            && locallySelectedIds.Cast<object>().All(id => string.IsNullOrEmpty(id as string) || spawnedIds.Contains(id)))
             return;
 
         // One argument array is reused for every invoke.
@@ -393,6 +395,10 @@ internal static class SuitCosmeticPatches
     {
         // The pair is recorded first so NeedsRebuild compares the next frame against this avatar
         // and replacement.
+        // The dropped entries were detached to world space; they are hidden so none stays frozen
+        // at its last pose. Those tracked again are shown by the placing loop.
+        for (int i = 0; i < state.Entries.Count; i++)
+            if (state.Entries[i].CosmeticObj != null) state.Entries[i].CosmeticObj.SetActive(false);
         state.Entries.Clear();
         state.LastBodyReplacement = bodyReplacement;
         state.LastCosmeticAvatar = bodyReplacement.cosmeticAvatar;

@@ -143,6 +143,16 @@ public sealed class SuitTests : IDisposable
         Assert.Equal(head.position, hat.transform.position);
         Assert.Equal(head.rotation * Quaternion.Inverse(Quaternion.Euler(0f, 90f, 0f)), hat.transform.rotation);
         Assert.Equal(CosmeticRegistry.cosmeticInstances["hat"].transform.localScale * 0.38f, hat.transform.localScale);
+
+        // On death the API moves the cosmetics to the ragdoll; the living body's hat is hidden.
+        player.KillPlayer(Vector3.zero);
+        body.replacementDeadBody = player.deadBody.gameObject;
+        body.cosmeticAvatar = body.ragdollAvatar;
+        var ragdoll = player.deadBody.gameObject.AddComponent<CosmeticApplication>();
+        ragdoll.ApplyCosmetic("hat", true);
+        Frames.Step();
+        Assert.False(hat.gameObject.activeSelf);
+        Assert.True(ragdoll.spawnedCosmetics.Single().gameObject.activeSelf);
     }
 
     [Fact]
@@ -161,6 +171,11 @@ public sealed class SuitTests : IDisposable
             StartOfRound.Instance.activeCamera = new GameObject("SpectateCamera").AddComponent<Camera>();
             Frames.Step();
             Assert.True(chestplate.gameObject.activeSelf);
+
+            // Picking another cosmetic in its place spawns it.
+            CosmeticRegistry.locallySelectedCosmetics[0] = "hat";
+            Frames.Step();
+            Assert.Contains("hat", player.GetComponentInChildren<CosmeticApplication>().spawnedCosmeticsIds);
         }
         finally
         {

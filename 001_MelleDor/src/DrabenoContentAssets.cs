@@ -77,6 +77,8 @@ internal static class DrabenoContentAssets
             // Missing sprites, clips or audio do not fail the load. Only the prefab decides
             // readiness.
             Ready = TinBoxVisualPrefab != null;
+            // The bundle is closed again, so the next call can open the same file.
+            if (!Ready) { _bundle.Unload(false); _bundle = null; }
 
             DrabenoContentPlugin.Log?.LogInfo(
                 $"[MelleDor] Loaded {BundleFileName} from {path} " +

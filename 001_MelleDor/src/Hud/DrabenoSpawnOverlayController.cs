@@ -744,7 +744,7 @@ namespace MelleDor.Hud
             _fallbackHiddenGroups.Clear();
             // Only Immersive hides the fallback HUD. The list is cleared first so a later restore
             // never reapplies stale alphas.
-            if (CoreInteropBridge.GetActiveHudTheme() != CoreInteropBridge.ResolvedHudTheme.Immersive) return;
+            if (_activeTheme != CoreInteropBridge.ResolvedHudTheme.Immersive) return;
             if (hud.HUDElements == null) return;
 
             for (int i = 0; i < hud.HUDElements.Length; i++)

@@ -65,6 +65,8 @@ namespace MelleDor.Items
                 // Ready needs both prefabs; if either is absent this returns false and later calls
                 // try loading again.
                 Ready = PickupPrefab != null && WornPrefab != null;
+                // The bundle is closed again, so the next call can open the same file.
+                if (!Ready) { _bundle.Unload(false); _bundle = null; }
 
                 DrabenoContentPlugin.Log?.LogInfo(
                     $"[DondaVest] Loaded {BundleFileName} from {path} (pickup={PickupPrefab != null}, worn={WornPrefab != null}).");

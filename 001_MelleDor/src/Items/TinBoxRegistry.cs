@@ -47,10 +47,11 @@ namespace MelleDor.Items
             }
 
             GameObject inner = null;
+            GameObject holderInner = null;
             try
             {
                 // Inactive, hidden holder so the prefab never runs in the scene.
-                var holderInner = new GameObject("ZENRIRIX_TinBoxPrefabHolder");
+                holderInner = new GameObject("ZENRIRIX_TinBoxPrefabHolder");
                 holderInner.hideFlags = HideFlags.HideAndDontSave;
                 var holderObj = holderInner;
                 // An inactive holder keeps the template inactive in the hierarchy, so its
@@ -221,6 +222,7 @@ namespace MelleDor.Items
             {
                 // Prefab and ItemProperties stay null, so later calls return false.
                 if (inner != null) UnityEngine.Object.DestroyImmediate(inner);
+                if (holderInner != null) UnityEngine.Object.DestroyImmediate(holderInner);
                 DrabenoContentPlugin.Log?.LogError($"[TheTinBox] Registration failed: {e}");
                 return false;
             }

@@ -393,12 +393,12 @@ internal static class SuitCosmeticPatches
     // MCCPosition / MCCScale / MCCRotation) and the cosmetic prefab scale.
     private static void RebuildTrackedCosmetics(ManagerState state, BodyReplacementBase bodyReplacement, Component[] applications)
     {
-        // The pair is recorded first so NeedsRebuild compares the next frame against this avatar
-        // and replacement.
         // The dropped entries were detached to world space; they are hidden so none stays frozen
         // at its last pose. Those tracked again are shown by the placing loop.
         for (int i = 0; i < state.Entries.Count; i++)
             if (state.Entries[i].CosmeticObj != null) state.Entries[i].CosmeticObj.SetActive(false);
+        // The pair is recorded first so NeedsRebuild compares the next frame against this avatar
+        // and replacement.
         state.Entries.Clear();
         state.LastBodyReplacement = bodyReplacement;
         state.LastCosmeticAvatar = bodyReplacement.cosmeticAvatar;

@@ -452,7 +452,7 @@ internal static class CoreInteropBridge
             if (!started)
             {
                 DrabenoContentPlugin.Log?.LogDebug(
-                    $"[MelleDor] ZENRIRIXInteractions TryPlayClip declined ({((UnityEngine.Object)clip).name}): {playArgs[3]}");
+                    $"[MelleDor] ZENRIRIXInteractions TryPlayClip declined ({clip.name}): {playArgs[3]}");
             }
 
             return started;

@@ -121,7 +121,7 @@ public sealed class DrabenoContentPlugin : BaseUnityPlugin
     {
         DrabenoSpawnOverlayController.StopAndCleanup();
         TinBoxNetworkSync.Reset();
-        Items.DondaVestShieldManager.ResetAll();
+        DondaVestShieldManager.ResetAll();
         _harmony?.UnpatchSelf();
     }
 }
@@ -155,6 +155,6 @@ internal static class DrabenoContentSessionPatches
     {
         DrabenoSpawnOverlayController.StopAndCleanup();
         TinBoxNetworkSync.Reset();
-        Items.DondaVestShieldManager.ResetAll();
+        DondaVestShieldManager.ResetAll();
     }
 }

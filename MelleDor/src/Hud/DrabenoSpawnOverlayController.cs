@@ -90,8 +90,8 @@ namespace MelleDor.Hud
         internal static void OnDrabenoSpawnedForTarget(int targetPlayerIndex)
         {
             if (targetPlayerIndex < 0) return;
-            var snm = GameNetworkManager.Instance;
-            var local = snm != null ? snm.localPlayerController : null;
+            var gameNetworkManager = GameNetworkManager.Instance;
+            var local = gameNetworkManager != null ? gameNetworkManager.localPlayerController : null;
             if (local == null || local.isPlayerDead || !local.isPlayerControlled) return;
             if ((int)local.playerClientId != targetPlayerIndex) return;
 
@@ -151,8 +151,8 @@ namespace MelleDor.Hud
         {
             if (!_playing) return;
 
-            var snm = GameNetworkManager.Instance;
-            var local = snm != null ? snm.localPlayerController : null;
+            var gameNetworkManager = GameNetworkManager.Instance;
+            var local = gameNetworkManager != null ? gameNetworkManager.localPlayerController : null;
             // The overlay root can be destroyed from outside, for example with its canvas. Unity's
             // null check then reports it gone, and stopping releases the takeover, fallback HUD
             // and audio duck.
@@ -198,8 +198,8 @@ namespace MelleDor.Hud
                 // The duck follows the overlay alpha, so volume eases in with the fade-in and back
                 // out with the fade-out. For example, rootAlpha 0.5 gives -6.5. The -13 set in
                 // Trigger is overwritten on the first frame, when alpha is near 0.
-                float restore = Mathf.Lerp(0f, -13f, rootAlpha);
-                SoundManager.Instance.SetDiageticMasterVolume(restore);
+                float duckedVolume = Mathf.Lerp(0f, -13f, rootAlpha);
+                SoundManager.Instance.SetDiageticMasterVolume(duckedVolume);
             }
 
             // The marquee is driven by the whole 3.6 s, not the hold. At 1.8 s, x = Lerp(640,

@@ -769,8 +769,8 @@ namespace MelleDor.Items
                 mirrorFactor = anchorWorld.determinant < 0f ? -1f : 1f;
                 sMesh = Matrix4x4.Scale(extracted);
                 worldToBFallback = sMesh * anchorBone.worldToLocalMatrix;
-                Vector3 anchorScale = new Vector3(1f / extracted.x, 1f / extracted.y, 1f / extracted.z);
-                sRigid = Matrix4x4.Scale(anchorScale);
+                Vector3 inverseAnchorScale = new Vector3(1f / extracted.x, 1f / extracted.y, 1f / extracted.z);
+                sRigid = Matrix4x4.Scale(inverseAnchorScale);
             }
 
             // Gives a bone's position in B space. The first source is its own bind pose, then a
@@ -913,7 +913,7 @@ namespace MelleDor.Items
 
             // Lateral center between the two upper arms; the sampling windows are centered on it.
             float rArmMid = Vector3.Dot(0.5f * (lArmB + rArmB) - hipsB, rightB);
-            float rNeckMid = Vector3.Dot(spineMidB - hipsB, forwardB);
+            float fSpineMid = Vector3.Dot(spineMidB - hipsB, forwardB);
 
             // Head, arm and leg subtrees are excluded, so vertices driven mainly by them do not
             // widen the torso box.
@@ -1000,15 +1000,15 @@ namespace MelleDor.Items
             if (smrSampleCount >= 8 && fFront > fBackRaw && rMax > rMin)
             {
                 float rWidth = Mathf.Max(0.2f, rMax - rMin);
-                float fDepth = Mathf.Max(0.05f, fFront - rNeckMid);
+                float fDepth = Mathf.Max(0.05f, fFront - fSpineMid);
                 // The back depth is measured from the mid spine and handed to DondaVestShieldMath
                 // for clamping, with width and front depth floored at 0.2 and 0.05.
                 float backOut = DondaVestShieldMath.ClampDorsalBackDepth(
-                    Mathf.Max(0.05f, rNeckMid - fBackRaw),
+                    Mathf.Max(0.05f, fSpineMid - fBackRaw),
                     fDepth,
                     rWidth,
                     target.IsExternalSuit);
-                fMin = rNeckMid - backOut;
+                fMin = fSpineMid - backOut;
             }
             else
             {
@@ -1038,8 +1038,8 @@ namespace MelleDor.Items
 
                 rMin = rArmMid - 0.5f * armSpan;
                 rMax = rArmMid + 0.5f * armSpan;
-                fFront = rNeckMid + 0.54f * defDepth;
-                fMin = rNeckMid - 0.46f * defDepth;
+                fFront = fSpineMid + 0.54f * defDepth;
+                fMin = fSpineMid - 0.46f * defDepth;
             }
 
             DondaVestShieldMath.VestFitSolution fit = DondaVestShieldMath.ComputeVestFit(
@@ -1065,9 +1065,9 @@ namespace MelleDor.Items
             // flipped handedness.
             if (anchorBone.localToWorldMatrix.determinant < 0f)
             {
-                Matrix4x4 laFull = anchorBone.localToWorldMatrix * sRigid;
-                Vector3 fwdW = laFull.MultiplyVector(forwardB);
-                Vector3 upW = laFull.MultiplyVector(upB);
+                Matrix4x4 bToWorld = anchorBone.localToWorldMatrix * sRigid;
+                Vector3 fwdW = bToWorld.MultiplyVector(forwardB);
+                Vector3 upW = bToWorld.MultiplyVector(upB);
                 if (fwdW.sqrMagnitude > 1.0e-8f && upW.sqrMagnitude > 1.0e-8f)
                 {
                     vestAnchorTf.rotation = Quaternion.LookRotation(fwdW.normalized, upW.normalized);
@@ -1186,8 +1186,7 @@ namespace MelleDor.Items
                     }
                 }
 
-                Matrix4x4 subMeshToBLocal = meshToB;
-                Vector3 vInB = subMeshToBLocal.MultiplyPoint3x4(verts[vi]);
+                Vector3 vInB = meshToB.MultiplyPoint3x4(verts[vi]);
                 Vector3 relB = vInB - hipsB;
                 float up = Vector3.Dot(relB, upB);
                 if (up < spineLift || up > spineCrown)
@@ -1561,9 +1560,9 @@ namespace MelleDor.Items
             }
 
             SkinnedMeshRenderer best = null;
-            int bestVerts = -1;
+            int bestScore = -1;
             SkinnedMeshRenderer largest = null;
-            int largestVerts = -1;
+            int largestScore = -1;
 
             for (int i = 0; i < smrs.Count; i++)
             {
@@ -1576,10 +1575,10 @@ namespace MelleDor.Items
                 // Score is vertex count plus 20 per bone; 5000 vertices with 60 bones scores 6200.
                 // Names flagged as non-torso are passed over, but the top scorer overall is kept
                 // as a fallback.
-                int vc = smr.sharedMesh.vertexCount + (smr.bones != null ? smr.bones.Length * 20 : 0);
-                if (vc > largestVerts)
+                int score = smr.sharedMesh.vertexCount + (smr.bones != null ? smr.bones.Length * 20 : 0);
+                if (score > largestScore)
                 {
-                    largestVerts = vc;
+                    largestScore = score;
                     largest = smr;
                 }
 
@@ -1588,9 +1587,9 @@ namespace MelleDor.Items
                     continue;
                 }
 
-                if (vc > bestVerts)
+                if (score > bestScore)
                 {
-                    bestVerts = vc;
+                    bestScore = score;
                     best = smr;
                 }
             }

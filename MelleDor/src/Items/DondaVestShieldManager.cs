@@ -263,8 +263,7 @@ internal static class DondaVestShieldManager
 
         // Every equip sets the shield to the full maximum, replacing any remaining value rather
         // than adding to it.
-        int hp = MaxShieldHp;
-        BroadcastState(playerClientId, hp, showEquipNotice: true, consumedItemNetId: despawnNetId);
+        BroadcastState(playerClientId, MaxShieldHp, showEquipNotice: true, consumedItemNetId: despawnNetId);
     }
 
     private static void OnServerShieldReport(ulong senderClientId, FastBufferReader reader)

@@ -402,7 +402,7 @@ public sealed class TinBoxItem : GrabbableObject
         CacheChildren();
         _phase = SequencePhase.BeamOpeningPortal;
         _targetLidAngle = LidOpenAngleDegrees;
-        _beamTargetWorld = portalPos + Vector3.up * BeamFadeAfterPortalSeconds;
+        _beamTargetWorld = portalPos + Vector3.up * 1.15f;
         _beamActive = true;
         grabbable = false;
         grabbableToEnemies = false;
@@ -461,7 +461,7 @@ public sealed class TinBoxItem : GrabbableObject
             // scrap flag and name.
             var duplicate = UnityEngine.Object.Instantiate(itemProperties);
             duplicate.isScrap = false;
-            duplicate.itemName = "The Tin Box";
+            duplicate.itemName = TinBoxRegistry.DisplayName;
             itemProperties = duplicate;
         }
 

@@ -46,25 +46,24 @@ namespace MelleDor.Items
                 return false;
             }
 
-            GameObject inner = null;
-            GameObject holderInner = null;
+            GameObject root = null;
+            GameObject holder = null;
             try
             {
                 // Inactive, hidden holder so the prefab never runs in the scene.
-                holderInner = new GameObject("ZENRIRIX_TinBoxPrefabHolder");
-                holderInner.hideFlags = HideFlags.HideAndDontSave;
-                var holderObj = holderInner;
+                holder = new GameObject("ZENRIRIX_TinBoxPrefabHolder");
+                holder.hideFlags = HideFlags.HideAndDontSave;
                 // An inactive holder keeps the template inactive in the hierarchy, so its
                 // components never start.
-                holderObj.SetActive(false);
-                UnityEngine.Object.DontDestroyOnLoad(holderObj);
+                holder.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(holder);
 
-                inner = new GameObject("ZENRIRIX_TheTinBox");
-                inner.transform.SetParent(holderObj.transform, false);
-                inner.layer = LayerMask.NameToLayer("Props");
-                inner.tag = "PhysicsProp";
+                root = new GameObject("ZENRIRIX_TheTinBox");
+                root.transform.SetParent(holder.transform, false);
+                root.layer = LayerMask.NameToLayer("Props");
+                root.tag = "PhysicsProp";
 
-                var net = inner.AddComponent<NetworkObject>();
+                var net = root.AddComponent<NetworkObject>();
                 net.SynchronizeTransform = true;
                 net.SceneMigrationSynchronization = true;
                 // The box stays in the world when its owning client disconnects.
@@ -72,7 +71,7 @@ namespace MelleDor.Items
                 // Any instance of this prefab must report one shared hash to every client.
                 AssignStableGlobalObjectIdHash(net, "ZENRIRIXContent.TheTinBox.GameCube");
 
-                var rb = inner.AddComponent<Rigidbody>();
+                var rb = root.AddComponent<Rigidbody>();
                 rb.mass = 1.2f;
                 // Kinematic with gravity off, so physics never moves the box on its own.
                 rb.isKinematic = true;
@@ -80,7 +79,7 @@ namespace MelleDor.Items
                 rb.angularDrag = 4f;
 
                 // Jingle source. Spatial audio so the box sounds from its own position.
-                var src = inner.AddComponent<AudioSource>();
+                var src = root.AddComponent<AudioSource>();
                 src.playOnAwake          = false;
                 src.spatialBlend         = 1f; // full 3D
                 src.rolloffMode          = AudioRolloffMode.Logarithmic;
@@ -89,7 +88,7 @@ namespace MelleDor.Items
                 src.maxDistance          = 20f;
 
                 // Clone of the visual from the bundle prefab.
-                var visual = UnityEngine.Object.Instantiate(DrabenoContentAssets.TinBoxVisualPrefab, inner.transform, false);
+                var visual = UnityEngine.Object.Instantiate(DrabenoContentAssets.TinBoxVisualPrefab, root.transform, false);
                 visual.name = "TheTinBoxVisual";
                 visual.transform.localPosition = Vector3.zero;
                 visual.transform.localRotation = Quaternion.identity;
@@ -99,14 +98,14 @@ namespace MelleDor.Items
                 var mr = visual.GetComponentInChildren<MeshRenderer>(true);
 
                 // Authored box-local collider: center (0, 0.095, 0), size (0.255, 0.195, 0.285).
-                var bc = inner.AddComponent<BoxCollider>();
+                var bc = root.AddComponent<BoxCollider>();
                 // Bottom face sits at 0.095 - 0.0975 = -0.0025, so the box rests almost exactly on
                 // its origin.
                 bc.center = new Vector3(0f, 0.095f, 0f);
                 bc.size = new Vector3(0.255f, 0.195f, 0.285f);
 
                 // Grabbable item component.
-                var item = inner.AddComponent<TinBoxItem>();
+                var item = root.AddComponent<TinBoxItem>();
                 item.grabbable        = true;
                 item.grabbableToEnemies = true;
                 item.propBody         = rb;
@@ -120,7 +119,7 @@ namespace MelleDor.Items
 
                 // Scan node child, box-local (centered on the collider).
                 var nodeGo = new GameObject("ScanNode") { layer = LayerMask.NameToLayer("ScanNode") };
-                nodeGo.transform.SetParent(inner.transform, false);
+                nodeGo.transform.SetParent(root.transform, false);
                 // The scan trigger shares the collider's center and size, so scanning targets the
                 // same volume the player grabs.
                 nodeGo.transform.localPosition = bc.center;
@@ -160,7 +159,7 @@ namespace MelleDor.Items
                 itemProps.canBeGrabbedBeforeGameStart = true;
                 itemProps.itemSpawnsOnGround = true;
                 // Spawns clone this inactive template under the holder.
-                itemProps.spawnPrefab = inner;
+                itemProps.spawnPrefab = root;
                 itemProps.grabAnimationTime = 0.25f;
                 itemProps.syncGrabFunction = true;
                 // Use is not synced through the item; use requests go through TinBoxNetworkSync
@@ -176,10 +175,10 @@ namespace MelleDor.Items
 
                 item.itemProperties = itemProps;
 
-                LethalLib.Modules.Utilities.FixMixerGroups(inner);
+                LethalLib.Modules.Utilities.FixMixerGroups(root);
                 // Must be registered before any spawn, or clients cannot resolve the prefab's
                 // hash.
-                LethalLib.Modules.NetworkPrefabs.RegisterNetworkPrefab(inner);
+                LethalLib.Modules.NetworkPrefabs.RegisterNetworkPrefab(root);
 
                 // Equal non-zero rarities for all three lists: one LevelTypes.All RegisterScrap
                 // covers every moon. A 0 rarity disables its list.
@@ -210,7 +209,7 @@ namespace MelleDor.Items
                     else LethalLib.Modules.Items.RegisterItem(itemProps);
                 }
 
-                Prefab = inner;
+                Prefab = root;
                 ItemProperties = itemProps;
 
                 DrabenoContentPlugin.Log?.LogInfo(
@@ -221,8 +220,8 @@ namespace MelleDor.Items
             catch (Exception e)
             {
                 // Prefab and ItemProperties stay null, so later calls return false.
-                if (inner != null) UnityEngine.Object.DestroyImmediate(inner);
-                if (holderInner != null) UnityEngine.Object.DestroyImmediate(holderInner);
+                if (root != null) UnityEngine.Object.DestroyImmediate(root);
+                if (holder != null) UnityEngine.Object.DestroyImmediate(holder);
                 DrabenoContentPlugin.Log?.LogError($"[TheTinBox] Registration failed: {e}");
                 return false;
             }

@@ -289,7 +289,7 @@ public abstract class SuitBodyReplacement : BodyReplacementBase
 
             // A share of the Neck weight moves to the Head, ramped by SmoothStep. A vertex 0.0085
             // above the Head has a ramp of 0.5, so half its Neck weight moves.
-            if (isNeckVertex && neckIdx >= 0 && bi.TryGetValue(neckIdx, out float staleNeck) && staleNeck > 0f)
+            if (isNeckVertex && neckIdx >= 0 && bi.TryGetValue(neckIdx, out float neckWeight) && neckWeight > 0f)
             {
                 float neckAboveHead = Mathf.SmoothStep(0f, 1f,
                     Mathf.InverseLerp(headBindLocalY + 0.002f, headBindLocalY + 0.015f, verts[i].y));
@@ -298,8 +298,8 @@ public abstract class SuitBodyReplacement : BodyReplacementBase
                 float move = Mathf.Max(neckAboveHead, headForward);
                 if (move > 0.01f)
                 {
-                    float moved = staleNeck * move;
-                    float remaining = staleNeck - moved;
+                    float moved = neckWeight * move;
+                    float remaining = neckWeight - moved;
                     if (remaining <= 0.0001f)
                         bi.Remove(neckIdx);
                     else
@@ -347,7 +347,7 @@ public abstract class SuitBodyReplacement : BodyReplacementBase
             Destroy(mr);
         }
 
-        int triLikeVerts = 0;
+        int triangleCount = 0;
         foreach (var smr in viewModelRoot.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             string goName = smr.gameObject.name ?? string.Empty;
@@ -373,10 +373,10 @@ public abstract class SuitBodyReplacement : BodyReplacementBase
             }
 
             // Only whether the count is nonzero matters.
-            triLikeVerts += indices / 3;
+            triangleCount += indices / 3;
         }
 
-        return triLikeVerts > 0;
+        return triangleCount > 0;
     }
 
     // ------------------------------------------------------------------
@@ -434,9 +434,9 @@ public abstract class SuitBodyReplacement : BodyReplacementBase
         // Head's current rotation relative to the chest with its bind rotation removed, i.e. how
         // far the head has turned since bind. The Neck takes half of it: a 40 degree head turn
         // bends the Neck 20 degrees.
-        var headRelClav = Quaternion.Inverse(state.UpperChest.rotation) * headWorld
+        var headTurnSinceBind = Quaternion.Inverse(state.UpperChest.rotation) * headWorld
             * Quaternion.Inverse(state.HeadInUpperChestBind);
-        var half = Quaternion.Slerp(Quaternion.identity, headRelClav, 0.5f);
+        var half = Quaternion.Slerp(Quaternion.identity, headTurnSinceBind, 0.5f);
         state.Neck.rotation = state.UpperChest.rotation * (half * state.NeckInUpperChestBind);
         // Rotating the Neck also carries its child Head, so the Head's world rotation is put back
         // to where the animation left it.

@@ -1,7 +1,6 @@
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using HarmonyLib;
-using LGUEmotes;
 using ModelReplacement;
 using ModelReplacement.Monobehaviors;
 using ModelReplacement.AvatarBodyUpdater;
@@ -429,15 +428,13 @@ internal static class SuitCosmeticPatches
                 string boneName = BoneNameForCosmeticType(typeInt);
                 // An unknown type has no bone; it is still tracked but always hidden.
                 Transform modelParent = boneName is not null ? avatarTransform.GetAvatarTransformFromBoneName(boneName) : null;
-                bool hasModelParent = modelParent != null;
 
                 var mccScale = Vector3.one;
                 var mccRotOffset = Quaternion.identity;
                 var mccPosOffset = Vector3.zero;
-                var effectiveRotOffset = Quaternion.identity;
                 // With a bone but no RotationOffset, the cosmetic renders with no position,
                 // rotation or scale offset.
-                bool doRender = hasModelParent;
+                bool doRender = modelParent != null;
 
                 if (modelParent != null)
                 {
@@ -454,7 +451,6 @@ internal static class SuitCosmeticPatches
                         // use the inverse of that offset instead.
                         if (SuitCosmeticMath.IsIdentityRotation(rotationOffset.MCCRotation) && !SuitCosmeticMath.IsIdentityRotation(rotationOffset.offset))
                             mccRotOffset = Quaternion.Inverse(rotationOffset.offset);
-                        effectiveRotOffset = mccRotOffset;
                     }
                 }
 
@@ -478,7 +474,7 @@ internal static class SuitCosmeticPatches
                     PrefabScale = prefabScale,
                     MccScale = mccScale,
                     LocalPosOffset = mccPosOffset,
-                    EffectiveRotOffset = effectiveRotOffset,
+                    EffectiveRotOffset = mccRotOffset,
                     DoRender = doRender
                 });
             }
@@ -492,7 +488,7 @@ internal static class SuitCosmeticPatches
     {
         return cosmeticType switch
         {
-            0 => "spine.004",
+            HatCosmeticType => "spine.004",
             1 => "arm.R_lower",
             2 => "spine.003",
             3 => "arm.R_lower",
